@@ -107,8 +107,7 @@ namespace RssFeedDownloader
             
 
             string choice = Console.ReadLine();
-            // int.Parse throws on non-numeric input, which ends the program; negative numbers pass
-            // the range check below.
+            // int.Parse throws on non-numeric input, which ends the program.
             int nChoice = int.Parse(choice);
 
             //program should quit
@@ -117,8 +116,8 @@ namespace RssFeedDownloader
                 Environment.Exit(0);
             }
 
-            //user made a wrong choice, redraw the menu
-            if (nChoice > filesArrayList.Count)
+            //user made a wrong choice (a negative number turns huge as uint), redraw the menu
+            if ((uint)nChoice > filesArrayList.Count)
             {
                 flag = true;
                 Console.Clear();
