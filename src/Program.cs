@@ -82,12 +82,16 @@ namespace RssFeedDownloader
                 i = n + 1;
 
 
-                // Job files are assumed to be named Job1.ini to JobN.ini with N equal to the
-                // number of .ini files here; any other .ini file shifts the count and a missing
-                // JobN.ini is still opened.
+                // Job files are named Job1.ini to JobN.ini; the jobs end at the first missing
+                // number, as any other .ini file here adds to the count.
+                if (!File.Exists("Job" + i.ToString() + ".ini"))
+                {
+                    count = n;
+                    break;
+                }
                 ini = new IniConfigSource("Job" + i.ToString() + ".ini");
-                // A job file without a Name entry is listed as "Nothing".
-                string jobname = ini.Configs["Jobname"].Get("Name", "Nothing");
+                // A job file without a Jobname section or Name entry is listed as "Nothing".
+                string jobname = ini.Configs["Jobname"]?.Get("Name", "Nothing") ?? "Nothing";
                 jobnames.Add(jobname);
 
                 Console.WriteLine(i.ToString() + ": " + jobname);
@@ -107,8 +111,12 @@ namespace RssFeedDownloader
             
 
             string choice = Console.ReadLine();
-            // int.Parse throws on non-numeric input, which ends the program.
-            int nChoice = int.Parse(choice);
+            int nChoice;
+            // Text that is no number is a wrong choice; the end of the input quits like 0.
+            if (!int.TryParse(choice, out nChoice) && choice != null)
+            {
+                nChoice = -1;
+            }
 
             //program should quit
             if (nChoice == 0)
@@ -117,7 +125,7 @@ namespace RssFeedDownloader
             }
 
             //user made a wrong choice (a negative number turns huge as uint), redraw the menu
-            if ((uint)nChoice > filesArrayList.Count)
+            if ((uint)nChoice > count)
             {
                 flag = true;
                 Console.Clear();

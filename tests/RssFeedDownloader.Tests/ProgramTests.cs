@@ -110,16 +110,17 @@ namespace RssFeedDownloader.Tests
         }
 
         [Fact]
-        public void MenuListsJobsRedrawsOnInvalidNumbersAndQuitsOnZero()
+        public void MenuListsJobsRedrawsOnInvalidChoicesAndQuitsOnZero()
         {
             FeedJob("feed.xml", "secret");
             Job(2, "[Jobname]\n");
+            File.WriteAllText(Path.Combine(folder, "other.ini"), "");
 
-            var (output, exitCode) = Run("3\n-1\n0\n");
+            var (output, exitCode) = Run("3\n-1\nabc\n\n0\n");
 
-            Assert.Equal(3, Regex.Matches(output, "1: Test feed").Count);
+            Assert.Equal(5, Regex.Matches(output, "1: Test feed").Count);
             Assert.Contains("2: Nothing", output);
-            Assert.Equal(2, Regex.Matches(output, "You chose an invalid job number").Count);
+            Assert.Equal(4, Regex.Matches(output, "You chose an invalid job number").Count);
             Assert.Equal(0, exitCode);
             Assert.False(File.Exists(Path.Combine(folder, "feed.xml")));
         }
