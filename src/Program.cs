@@ -177,7 +177,7 @@ namespace RssFeedDownloader
                 }
 
                 //check if the feed was really downloaded
-                FileInfo fi0 = new FileInfo(rssString[5].ToString());
+                FileInfo fi0 = new FileInfo(rssString2[1].ToString());
                 localFileLength = fi0.Length;
 
                 if (localFileLength > 0.1)
