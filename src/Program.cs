@@ -156,14 +156,14 @@ namespace RssFeedDownloader
         {
 
             //Read ftp job
-            var reader = ini.Configs["FtpServer"].Get("Server");
+            var ftpEntry = ini.Configs["FtpServer"].Get("Server");
             // The FtpServer value is pipe-separated: timeout, server, username, password, remote
             // path, local file, in that order; each index below depends on it.
-            string[] rssString = reader.Split('|');
+            string[] ftpFields = ftpEntry.Split('|');
 
-            var reader2 = ini.Configs["RSSurl"].Get("Server");
+            var rssEntry = ini.Configs["RSSurl"].Get("Server");
             // The RSSurl value is pipe-separated as feed address then local file to save it to.
-            string[] rssString2 = reader2.Split('|');
+            string[] rssFields = rssEntry.Split('|');
 
             Console.WriteLine("Trying to download the feed");
             long localFileLength = 0;
@@ -173,12 +173,12 @@ namespace RssFeedDownloader
             {
                 using (WebClient webClient = new WebClient())
                 {
-                    webClient.DownloadFile(rssString2[0].ToString(), rssString2[1].ToString());
+                    webClient.DownloadFile(rssFields[0].ToString(), rssFields[1].ToString());
                 }
 
                 //check if the feed was really downloaded
-                FileInfo fi0 = new FileInfo(rssString2[1].ToString());
-                localFileLength = fi0.Length;
+                FileInfo feedFile = new FileInfo(rssFields[1].ToString());
+                localFileLength = feedFile.Length;
 
                 if (localFileLength > 0.1)
                 {
@@ -213,7 +213,7 @@ namespace RssFeedDownloader
                     // password
                     // Remote Path
                     // Local file
-                    UploadFile(int.Parse(rssString[0].ToString()), rssString[1].ToString(), rssString[2].ToString(), rssString[3].ToString(), rssString[4].ToString(), rssString[5].ToString());
+                    UploadFile(int.Parse(ftpFields[0].ToString()), ftpFields[1].ToString(), ftpFields[2].ToString(), ftpFields[3].ToString(), ftpFields[4].ToString(), ftpFields[5].ToString());
                     Console.WriteLine("Success! File was downloaded and uploaded correct, waiting for the next update..");
                     Console.WriteLine("*******");
                 }
