@@ -173,11 +173,11 @@ namespace RssFeedDownloader
             {
                 using (WebClient webClient = new WebClient())
                 {
-                    webClient.DownloadFile(rssFields[0].ToString(), rssFields[1].ToString());
+                    webClient.DownloadFile(rssFields[0], rssFields[1]);
                 }
 
                 //check if the feed was really downloaded
-                FileInfo feedFile = new FileInfo(rssFields[1].ToString());
+                FileInfo feedFile = new FileInfo(rssFields[1]);
                 localFileLength = feedFile.Length;
 
                 if (localFileLength > 0.1)
@@ -213,7 +213,7 @@ namespace RssFeedDownloader
                     // password
                     // Remote Path
                     // Local file
-                    UploadFile(int.Parse(ftpFields[0].ToString()), ftpFields[1].ToString(), ftpFields[2].ToString(), ftpFields[3].ToString(), ftpFields[4].ToString(), ftpFields[5].ToString());
+                    UploadFile(int.Parse(ftpFields[0]), ftpFields[1], ftpFields[2], ftpFields[3], ftpFields[4], ftpFields[5]);
                     Console.WriteLine("Success! File was downloaded and uploaded correct, waiting for the next update..");
                     Console.WriteLine("*******");
                 }
